@@ -425,6 +425,9 @@ namespace Package.SQLPackage5
 
         private void ProgressDialog_Load(object sender, EventArgs e)
         {
+            if (m_DialogLoaded)
+                return;
+
             lock(this)
             {
                 if (IsExecutionFinished())
