@@ -509,6 +509,7 @@ namespace Package.SQLPackage5
                     m_Location = Location;
                     if (m_ExecutorException == null)
                     {
+                        m_DialogLoaded = true;
                         Visible = true;
                     }
                     else

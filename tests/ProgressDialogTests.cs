@@ -150,6 +150,12 @@ namespace Package.SQLPackage5
                     dialog.Location = new Point(40, 30);
             };
 
+            // The first task ends after the dialog is due but before it loads.
+            EventHandler slowLoad = delegate { Thread.Sleep(300); };
+            dialog.HandleCreated += slowLoad;
+            dialog.Run(new StepExecutor { Steps = 1, StepTime = 150 });
+            dialog.HandleCreated -= slowLoad;
+
             for (int run = 0; run < 3; run++)
             {
                 StepExecutor executor = new StepExecutor();
