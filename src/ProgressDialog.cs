@@ -410,9 +410,9 @@ namespace Package.SQLPackage5
 
                 long dt = (DateTime.Now - m_StartExecutionTime).Ticks;
 
-                long millisecondsLeft = ((100 - percentage) * dt) / percentage;
+                long ticksLeft = ((100 - percentage) * dt) / percentage;
 
-                TimeSpan ts = new TimeSpan(millisecondsLeft + 1 * (long)Math.Pow(10, 7));
+                TimeSpan ts = new TimeSpan(ticksLeft + 1 * (long)Math.Pow(10, 7));
 
                 labelTime.Text = String.Format("Estimated time left {0:D2}:{1:D2}:{2:D2}", ts.Hours, ts.Minutes, ts.Seconds);
             }
