@@ -161,8 +161,8 @@ namespace Package.SQLPackage5
 
                 while (true)
                 {
-                    int dt = (int)(((new TimeSpan(m_MinimumTimeDialogIsShown * 10000L)) -
-                        (DateTime.Now - m_StartDialogTime)).Ticks / 10000);
+                    int dt = (int)(((new TimeSpan(m_MinimumTimeDialogIsShown * TimeSpan.TicksPerMillisecond)) -
+                        (DateTime.Now - m_StartDialogTime)).Ticks / TimeSpan.TicksPerMillisecond);
 
                     if (dt - step <= 0)
                         break;
@@ -412,7 +412,7 @@ namespace Package.SQLPackage5
 
                 long ticksLeft = ((100 - percentage) * dt) / percentage;
 
-                TimeSpan ts = new TimeSpan(ticksLeft + 1 * (long)Math.Pow(10, 7));
+                TimeSpan ts = new TimeSpan(ticksLeft + TimeSpan.TicksPerSecond);
 
                 labelTime.Text = String.Format("Estimated time left {0:D2}:{1:D2}:{2:D2}", ts.Hours, ts.Minutes, ts.Seconds);
             }
