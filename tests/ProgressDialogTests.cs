@@ -8,12 +8,14 @@ namespace Package.SQLPackage5
     using System.Windows.Forms;
     using Xunit;
 
-    // A task of a number of steps; it stops at the next step once cancelled, and may fail at its end.
+    // A task of a number of steps that waits for StartWhen, if given, after its first step;
+    // it stops at the next step once cancelled, and may fail at its end.
     internal class StepExecutor : IProgressExecutor
     {
         public int Steps = 4;
         public int StepTime = 100;
         public Exception Failure;
+        public WaitHandle StartWhen;
         public volatile bool CancelCalled;
 
         public event ProgressStatusEventHandler Status;
@@ -34,6 +36,9 @@ namespace Package.SQLPackage5
 
                 if (Status != null)
                     Status(this, new ProgressStatusEventArgs("Step " + i, i * 100 / Steps));
+
+                if ((i == 1) && (StartWhen != null))
+                    StartWhen.WaitOne();
             }
 
             if (Failure != null)
@@ -49,6 +54,13 @@ namespace Package.SQLPackage5
             dialog.MaximumTimeWithoutDialog = 100;
             dialog.MinimumTimeDialogIsShown = 200;
             return dialog;
+        }
+
+        private static WaitHandle Loaded(Form dialog)
+        {
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            dialog.Load += delegate { loaded.Set(); };
+            return loaded;
         }
 
         private static List<string> Texts(Control control)
@@ -75,6 +87,7 @@ namespace Package.SQLPackage5
         public void LongTaskShowsProgressAndSucceeds()
         {
             ProgressDialog dialog = NewDialog(true);
+            dialog.MaximumTimeWithoutDialog = 300;
             dialog.MinimumTimeDialogIsShown = 800;
             dialog.ProgressText = "Working: {0} percent";
             List<string> titles = Texts(dialog);
@@ -84,10 +97,10 @@ namespace Package.SQLPackage5
             dialog.Load += delegate { shown.Start(); };
             dialog.Closed += delegate { shown.Stop(); };
 
-            dialog.Run(new StepExecutor());
+            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
 
             Assert.Contains("Working: 50 percent", titles);
-            Assert.Contains("Step 2", messages);
+            Assert.Contains("Step 1", messages);
             Assert.Contains(times, t => t.StartsWith("Estimated time left"));
             Assert.Equal(dialog.SucceededText, dialog.Text);
             Assert.Equal(100, ((ProgressBar)dialog.Controls["progressBar1"]).Value);
@@ -187,7 +200,7 @@ namespace Package.SQLPackage5
                 icon = dialog.Icon;
             };
 
-            dialog.Run(new StepExecutor());
+            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
 
             Assert.Contains("Copying tables", titles);
             Assert.Equal("Database copy", imageText);
@@ -211,7 +224,7 @@ namespace Package.SQLPackage5
                 dialog.PreProcessMessage(ref f2);
             };
 
-            dialog.Run(new StepExecutor());
+            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
 
             Assert.True(f1Handled);
             Assert.Equal(Keys.F1, Assert.Single(raised));
