@@ -8,14 +8,14 @@ namespace Package.SQLPackage5
     using System.Windows.Forms;
     using Xunit;
 
-    // A task of a number of steps that waits for StartWhen, if given, after its first step;
+    // A task of a number of steps that waits for ContinueWhen, if given, after its first step;
     // it stops at the next step once cancelled, and may fail at its end.
     internal class StepExecutor : IProgressExecutor
     {
         public int Steps = 4;
         public int StepTime = 100;
         public Exception Failure;
-        public WaitHandle StartWhen;
+        public WaitHandle ContinueWhen;
         public volatile bool CancelCalled;
 
         public event ProgressStatusEventHandler Status;
@@ -37,8 +37,8 @@ namespace Package.SQLPackage5
                 if (Status != null)
                     Status(this, new ProgressStatusEventArgs("Step " + i, i * 100 / Steps));
 
-                if ((i == 1) && (StartWhen != null))
-                    StartWhen.WaitOne();
+                if ((i == 1) && (ContinueWhen != null))
+                    ContinueWhen.WaitOne();
             }
 
             if (Failure != null)
@@ -97,7 +97,7 @@ namespace Package.SQLPackage5
             dialog.Load += delegate { shown.Start(); };
             dialog.Closed += delegate { shown.Stop(); };
 
-            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
+            dialog.Run(new StepExecutor { ContinueWhen = Loaded(dialog) });
 
             Assert.Contains("Working: 50 percent", titles);
             Assert.Contains("Step 1", messages);
@@ -200,7 +200,7 @@ namespace Package.SQLPackage5
                 icon = dialog.Icon;
             };
 
-            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
+            dialog.Run(new StepExecutor { ContinueWhen = Loaded(dialog) });
 
             Assert.Contains("Copying tables", titles);
             Assert.Equal("Database copy", imageText);
@@ -224,7 +224,7 @@ namespace Package.SQLPackage5
                 dialog.PreProcessMessage(ref f2);
             };
 
-            dialog.Run(new StepExecutor { StartWhen = Loaded(dialog) });
+            dialog.Run(new StepExecutor { ContinueWhen = Loaded(dialog) });
 
             Assert.True(f1Handled);
             Assert.Equal(Keys.F1, Assert.Single(raised));
